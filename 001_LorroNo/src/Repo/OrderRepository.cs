@@ -1,0 +1,16 @@
+using System.Data.SQLite;
+using Dapper;
+using LorroNo.Enum;
+using LorroNo.Model;
+using LorroNo.Services;
+using LorroNo.ViewModel;
+using Newtonsoft.Json;
+using SqlMapper = Dapper.SqlMapper;
+
+namespace LorroNo.Repo
+{
+    public class OrderRepository : SQLiteBaseRepository<OrderModel>
+    {
+       
+    }
+}
