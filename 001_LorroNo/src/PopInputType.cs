@@ -1,7 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using FirstFloor.ModernUI.Windows.Controls;
-using FirstFloor.ModernUI.Windows.Navigation;
 
 namespace LorroNo
 {

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Media.Effects;
+using FirstFloor.ModernUI.Presentation;
 
 namespace LorroNo
 {
@@ -48,6 +49,25 @@ namespace LorroNo
             {
                 DragMove();
             };
+        }
+    }
+
+    /// <summary>
+    /// 悬浮框的数据：店铺二维码与程序名
+    /// </summary>
+    public class FloatWindowContext : NotifyPropertyChanged
+    {
+        public QrCodeImageSource Qr { get; } = new QrCodeImageSource();
+
+        public string StrAppName
+        {
+            get { return MainWindow.AppName; }
+        }
+
+        public void NotifyChange()
+        {
+            Qr.Refresh(App.GetMainWindow()?.ShopInfo?.qrcode);
+            OnPropertyChanged(null);
         }
     }
 

@@ -1,8 +1,5 @@
-using FirstFloor.ModernUI.Windows.Navigation;
-using LorroNo.Database;
 using LorroNo.Print;
 using LorroNo.PrintQueueMonitor;
-using LorroNo.Utils;
 using System.IO.Compression;
 using System.Timers;
 using System.Windows;

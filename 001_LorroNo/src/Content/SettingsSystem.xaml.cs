@@ -1,5 +1,3 @@
-using FirstFloor.ModernUI.Windows;
-using LorroNo.NetMessage;
 using Microsoft.Win32;
 using Newtonsoft.Json;
 using System;

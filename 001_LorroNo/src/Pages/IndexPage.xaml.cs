@@ -169,6 +169,7 @@ namespace LorroNo.Pages
             string loginCode = AppSettingHelper.GetSettingString("Code");
             if (string.IsNullOrEmpty(appId) || string.IsNullOrEmpty(loginCode))
             {
+                _loggedOut = true;
                 App.GetMainWindow().SetContentSource("/Pages/Login.xaml");
                 return;
             }
@@ -593,7 +594,7 @@ namespace LorroNo.Pages
                                             logger.Debug($"设置自定义分辨率: 期望({resolutionX}x{resolutionY}) -> 实际({bestMatch.X}x{bestMatch.Y})");
                                         }
                                     }
-                                    else if (!devModeApplied && resolutionKind > 0)
+                                    else if (!devModeApplied && resolutionKind < 0)
                                     {
                                         // 使用预定义分辨率
                                         foreach (PrinterResolution reso in printDocument.PrinterSettings.PrinterResolutions)

@@ -1,5 +1,4 @@
 using FirstFloor.ModernUI.Presentation;
-using FirstFloor.ModernUI.Windows;
 using Microsoft.Win32;
 using System;
 using System.Diagnostics;

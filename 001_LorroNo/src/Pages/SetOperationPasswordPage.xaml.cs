@@ -1,4 +1,3 @@
-using FirstFloor.ModernUI.Windows;
 using LorroNo.Print;
 using System.Windows;
 using System.Windows.Controls;

@@ -1,6 +1,3 @@
-using LorroNo.Pages.Clients;
-using LorroNo.Ui.Clients;
-using LorroNo.Net.Webscoket.Server;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
@@ -8,9 +5,6 @@ using Application = System.Windows.Application;
 using MessageBox = System.Windows.MessageBox;
 using UserControl = System.Windows.Controls.UserControl;
 using LorroNo.Services;
-using LorroNo.Admin;
-using LorroNo.Net.Tcp.Server.Tcp;
-using static LorroNo.Net.Tcp.Common.cbClientResponse;
 using Panel = System.Windows.Controls.Panel;
 
 using LorroNo.Print;

@@ -59,8 +59,8 @@ namespace LorroNo.Print
                     System.Windows.Application.Current.Dispatcher.Invoke(new System.Action(() =>
                     {
                         string msg = $"⚠️ 检测到以下本地已启用的纸张在管理后台未配置，客户将无法选择此纸张下单：\n\n{string.Join("\n", missingDisplayNames)}\n\n是否立即在后台自动创建这些纸张记录？\n（创建后请务必前往管理后台设置实际价格！）";
-                        var dialog = new LorroNo.Views.Windows.PopWindow("后台缺失配置警告",
-                            LorroNo.Views.Windows.PopWindow.PopInputType.TextBlock,
+                        var dialog = new LorroNo.PopWindow("后台缺失配置警告",
+                            LorroNo.PopInputType.TextBlock,
                             "立即创建", "暂不处理")
                         { PopViewModel = { Value = msg } };
                         dialog.ShowDialog();
@@ -69,14 +69,14 @@ namespace LorroNo.Print
                             bool ok = WebApi.CreatePaper(shopid, missingPapers);
                             if (ok)
                             {
-                                new LorroNo.Views.Windows.PopWindow("自动建档成功",
-                            LorroNo.Views.Windows.PopWindow.PopInputType.TextBlock, "确定", "关闭")
+                                new LorroNo.PopWindow("自动建档成功",
+                            LorroNo.PopInputType.TextBlock, "确定", "关闭")
                             { PopViewModel = { Value = "✅ 纸张自动创建成功！\n\n请立刻前往管理后台【设置】->【纸张设置】\n为这些纸张补充实际价格及能力限制，\n否则小程序端价格将显示为默认价格！" } }.ShowDialog();
                             }
                             else
                             {
-                                new LorroNo.Views.Windows.PopWindow("操作失败",
-                            LorroNo.Views.Windows.PopWindow.PopInputType.TextBlock, "确定", "取消")
+                                new LorroNo.PopWindow("操作失败",
+                            LorroNo.PopInputType.TextBlock, "确定", "取消")
                             { PopViewModel = { Value = "❌ 自动创建失败，请稍后重试或手动登录后台添加。" } }.ShowDialog();
                             }
                         }

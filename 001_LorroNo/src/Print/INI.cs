@@ -1,6 +1,5 @@
 namespace LorroNo.Print
 {
-    using LorroNo.Entity;
     using LorroNo.PrintHelper;
     using System.Collections.Generic;
     using System.Drawing.Printing;

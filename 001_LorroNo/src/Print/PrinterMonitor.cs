@@ -70,7 +70,7 @@ namespace LorroNo.Print
         private static Thread PrinterMonitorThread;
         private static int mailTimeCounter = 0;
         private static int mailSendTimes = 0;
-        private static readonly PrinterConfigService _configService = new PrinterConfigService();
+        private static readonly Lazy<PrinterConfigService> _configService = new Lazy<PrinterConfigService>(() => new PrinterConfigService());
         /// <summary>获取打印机状态（名称 -> 状态码）</summary>
         public static IDictionary<string, int> GetPrinterStatus()
         {
@@ -189,7 +189,7 @@ namespace LorroNo.Print
 
                         // ---------- 2. 获取系统中的 Win32 打印队列 ----------
                         // 每个循环先取一次快照按名称索引，避免对每个打印机都新建 LocalPrintServer 造成句柄/内存泄漏。
-                        List<INIPrinterSetting> printers = _configService.GetEnablePrinterSettings();
+                        List<INIPrinterSetting> printers = _configService.Value.GetEnablePrinterSettings();
                         Dictionary<string, PrintQueue> queueMap = new Dictionary<string, PrintQueue>(StringComparer.OrdinalIgnoreCase);
                         try
                         {

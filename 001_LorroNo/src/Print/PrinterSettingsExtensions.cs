@@ -26,7 +26,7 @@ namespace LorroNo.Print
                     IntPtr pDevMode = NativeMethods.GlobalLock(hDevMode);
                     try
                     {
-                        NativeMethods.DEVMODE devMode = (NativeMethods.DEVMODE)Marshal.PtrToStructure(pDevMode, typeof(NativeMethods.DEVMODE));
+                        DEVMODE devMode = (DEVMODE)Marshal.PtrToStructure(pDevMode, typeof(DEVMODE));
                         int length = devMode.dmSize + devMode.dmDriverExtra;
                         buffer = new byte[length];
                         Marshal.Copy(pDevMode, buffer, 0, length);
@@ -60,7 +60,7 @@ namespace LorroNo.Print
                 {
                     //复制指针
                     Marshal.Copy(data, 0, hDevMode, data.Length);
-                    NativeMethods.DEVMODE devMode = (NativeMethods.DEVMODE)Marshal.PtrToStructure(hDevMode, typeof(NativeMethods.DEVMODE));
+                    DEVMODE devMode = (DEVMODE)Marshal.PtrToStructure(hDevMode, typeof(DEVMODE));
                     if (string.IsNullOrEmpty(settings.PrinterName) || settings.PrinterName == "Default printer")
                     {
                         settings.PrinterName = devMode.dmDeviceName;

@@ -1,9 +1,7 @@
 using System.Data.SQLite;
 using Dapper;
-using LorroNo.Enum;
 using LorroNo.Model;
 using LorroNo.Services;
-using LorroNo.ViewModel;
 using Newtonsoft.Json;
 using SqlMapper = Dapper.SqlMapper;
 

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using LorroNo.Model;
 using LorroNo.Repo;
-using LorroNo.Enum;
 
 namespace LorroNo.Services
 {

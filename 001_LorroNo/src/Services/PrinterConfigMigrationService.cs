@@ -5,7 +5,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using LorroNo.Repo;
 using LorroNo.Model;
-using LorroNo.Admin;
 using LorroNo.Print;
 
 namespace LorroNo.Services
@@ -99,7 +98,7 @@ namespace LorroNo.Services
                 {
                     try
                     {
-                        var dbConfig = PrinterConfigModel.FromINIPrinterSetting(iniConfig);
+                        var dbConfig = iniConfig.ToConfigModel();
                         if (dbConfig != null)
                         {
                             dbConfigs.Add(dbConfig);
@@ -438,7 +437,7 @@ namespace LorroNo.Services
                 foreach (var iniConfig in iniConfigs)
                 {
                     // 使用静态转换方法
-                    var dbConfig = PrinterConfigModel.FromINIPrinterSetting(iniConfig);
+                    var dbConfig = iniConfig.ToConfigModel();
                     dbConfigs.Add(dbConfig);
                 }
                 result.Steps.Add($"转换 {dbConfigs.Count} 个配置到数据库格式");

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using LorroNo.Admin;
 using LorroNo.Print;
 using LorroNo.Repo;
 using LorroNo.Model;
@@ -106,7 +105,7 @@ namespace LorroNo.Services
         {
             try
             {
-                var dbConfig = PrinterConfigModel.FromINIPrinterSetting(setting);
+                var dbConfig = setting.ToConfigModel();
                 var result = _configRepository.SaveOrUpdateConfig(dbConfig);
                 return result > 0;
             }

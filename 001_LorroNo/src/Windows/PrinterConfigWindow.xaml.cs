@@ -14,13 +14,13 @@ namespace LorroNo.Windows
         private bool _isPrinterEnabled = true;
         private PrinterInfoRepository _printerInfoRepo;
 
-        public PrinterConfigWindow(string printerName, string configName = null, bool isNewConfig = false)
+        public PrinterConfigWindow(string printerName, string configName = null, bool isNew = false)
         {
             InitializeComponent();
 
             _printerName = printerName;
             _configName = configName;
-            _isNewConfig = isNewConfig;
+            _isNewConfig = isNew;
             _printerInfoRepo = new PrinterInfoRepository();
 
             // 检查打印机是否被禁用

@@ -2,6 +2,7 @@ using System.Runtime.InteropServices;
 
 namespace LorroNo.PrintQueueMonitor.API.PrintSpool
 {
+    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
     public struct DEVMODE
     {
         [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 32)]
