@@ -97,7 +97,8 @@ namespace PdfiumViewer
     }
 
     /// <summary>
-    /// 加载 pdfium 原生库之前询问其位置；Windows 上按给出的路径预先加载，Docnet 随后直接使用已加载的模块。
+    /// 加载 pdfium 原生库之前询问其位置（没有给出时用本程序集旁 x86\ 或 x64\ 下的 pdfium.dll）；
+    /// Windows 上按该路径预先加载，Docnet 随后直接使用已加载的模块。
     /// </summary>
     public static class PdfiumResolver
     {
@@ -114,6 +115,10 @@ namespace PdfiumViewer
             _loaded = true;
             var args = new PdfiumResolveEventArgs();
             Resolve?.Invoke(null, args);
+            if (!File.Exists(args.PdfiumFileName))
+            {
+                args.PdfiumFileName = Path.Combine(Path.GetDirectoryName(typeof(PdfiumResolver).Assembly.Location), Environment.Is64BitProcess ? "x64" : "x86", "pdfium.dll");
+            }
             if (Environment.OSVersion.Platform == PlatformID.Win32NT && File.Exists(args.PdfiumFileName))
             {
                 LoadLibrary(args.PdfiumFileName);
