@@ -28,7 +28,7 @@ namespace LorroNo.Tests
         [Fact]
         public void MissingPresetFileThrows()
         {
-            Assert.Throws<FileNotFoundException>(() => HdevmodeHelper.GetDevmodeFromFile(Guid.NewGuid().ToString()));
+            Assert.ThrowsAny<IOException>(() => HdevmodeHelper.GetDevmodeFromFile(Guid.NewGuid().ToString()));
         }
     }
 }

@@ -7,7 +7,7 @@ using Xunit;
 namespace LorroNo.Tests
 {
     /// <summary>订单表：用 IndexPage、OrderTaskQueue、订单列表中的 SQL 插入、查询和更新状态</summary>
-    public class OrderRepositoryTests
+    public class OrderRepositoryTests : IDisposable
     {
         // IndexPage 收到打印指令后插入订单文件
         private const string InsertSql = "insert into \"Order\"(TaskId,FileName,FileUrl,Copies,Color,Duplex,Status,PrinterIndex,PrinterName,PaperSizeKind,CreateTime,OrderId,PageNum) values(@TaskId,@FileName,@FileUrl,@Copies,@Color,@Duplex,@Status,@PrinterIndex,@PrinterName,@PaperSizeKind,@CreateTime,@OrderId,@PageNum)";
@@ -20,6 +20,11 @@ namespace LorroNo.Tests
 
         private readonly OrderRepository _repository = new OrderRepository();
         private readonly string _taskId = Guid.NewGuid().ToString("N");
+
+        public void Dispose()
+        {
+            OrderRepository.Run("delete from \"Order\" where TaskId = '" + _taskId + "'");
+        }
 
         private OrderModel Insert(string fileName, DateTime createTime)
         {

@@ -20,6 +20,7 @@ namespace LorroNo.Tests
             repository.UpdatePrintIndexPaperCount(printerIndex, repository.GetPaperInfo(printerIndex).Count - 3);
 
             Assert.Equal(497, repository.GetPaperInfo(printerIndex).Count);
+            PaperInfoRepository.Run("delete from PaperInfo where PrinterIndex = '" + printerIndex + "'");
         }
     }
 }
