@@ -12,7 +12,7 @@ using LorroNo.Print;
 namespace LorroNo
 {
     /// <summary>
-    /// 主窗口：顶部菜单 + 页面区域，每个页面只创建一次
+    /// 主窗口：顶部菜单 + 页面区域。首页（服务端连接）和设置页只创建一次，其余页面每次进入时重新创建
     /// </summary>
     public partial class MainWindow : Window
     {
@@ -46,7 +46,10 @@ namespace LorroNo
             if (!_pages.TryGetValue(source, out FrameworkElement page))
             {
                 page = CreatePage(source);
-                _pages[source] = page;
+                if (page is IndexPage || page is Settings)
+                {
+                    _pages[source] = page;
+                }
             }
             ContentFrame.Navigate(page);
             if (page is IndexPage)
