@@ -10,7 +10,7 @@ namespace LorroNo.Tests
     public class OrderRepositoryTests : IDisposable
     {
         // IndexPage 收到打印指令后插入订单文件
-        private const string InsertSql = "insert into \"Order\"(TaskId,FileName,FileUrl,Copies,Color,Duplex,Status,PrinterIndex,PrinterName,PaperSizeKind,CreateTime,OrderId,PageNum) values(@TaskId,@FileName,@FileUrl,@Copies,@Color,@Duplex,@Status,@PrinterIndex,@PrinterName,@PaperSizeKind,@CreateTime,@OrderId,@PageNum)";
+        private const string InsertSql = "insert into \"Order\"(TaskId,FileId,FileName,FileUrl,Copies,Color,Duplex,Status,PrinterIndex,PrinterName,PaperSizeKind,CreateTime,OrderId,PageNum) values(@TaskId,@FileId,@FileName,@FileUrl,@Copies,@Color,@Duplex,@Status,@PrinterIndex,@PrinterName,@PaperSizeKind,@CreateTime,@OrderId,@PageNum)";
         // 订单列表（ControlsStylesDataGrid）按日期和订单号查询
         private const string ListSql = @"select * from ""Order"" 
                               where date(CreateTime) = date(@date1) 
@@ -26,11 +26,12 @@ namespace LorroNo.Tests
             OrderRepository.Run("delete from \"Order\" where TaskId = '" + _taskId + "'");
         }
 
-        private OrderModel Insert(string fileName, DateTime createTime)
+        private OrderModel Insert(string fileName, DateTime createTime, int fileId = 1)
         {
             var order = new OrderModel
             {
                 TaskId = _taskId,
+                FileId = fileId,
                 OrderId = "ORD" + _taskId,
                 FileName = fileName,
                 FileUrl = "https://files.example/" + fileName,
@@ -49,19 +50,23 @@ namespace LorroNo.Tests
         }
 
         [Fact]
-        public void InsertedOrderIsFoundByTaskAndUpdatedAsThePrintMonitorDoes()
+        public void EachFileOfATaskIsUpdatedOnItsOwnAsThePrintMonitorDoes()
         {
-            OrderModel order = Insert("报告.pdf", DateTime.Now);
+            OrderModel order = Insert("报告.pdf", DateTime.Now, 1);
+            Insert("附件.pdf", DateTime.Now, 2);
             order.PageNum = 12;
-            _repository.Update(order, "update \"Order\" set PageNum=@PageNum where TaskId=@TaskId and OrderId=@OrderId");
+            _repository.Update(order, "update \"Order\" set PageNum=@PageNum where TaskId=@TaskId and OrderId=@OrderId and FileId=@FileId");
             _repository.Update(new OrderModel { TaskId = _taskId, FileId = order.FileId, Status = 2 }, "update \"Order\" set Status=@Status where TaskId=@TaskId and FileId=@FileId");
 
-            OrderModel saved = Assert.Single(_repository.Get<OrderModel>("select * from \"Order\" where TaskId=@taskId", new { taskId = _taskId }));
-            Assert.Equal("报告.pdf", saved.FileName);
-            Assert.Equal("Printer_3", saved.PrinterIndex);
-            Assert.Equal(2, saved.Copies);
-            Assert.Equal(12, saved.PageNum);
-            Assert.Equal(2, saved.Status);
+            var saved = _repository.Get<OrderModel>("select * from \"Order\" where TaskId=@taskId order by FileId", new { taskId = _taskId }).ToList();
+            Assert.Equal(new[] { 1, 2 }, saved.Select(o => o.FileId));
+            Assert.Equal("报告.pdf", saved[0].FileName);
+            Assert.Equal("Printer_3", saved[0].PrinterIndex);
+            Assert.Equal(2, saved[0].Copies);
+            Assert.Equal(12, saved[0].PageNum);
+            Assert.Equal(2, saved[0].Status);
+            Assert.Equal(1, saved[1].PageNum);
+            Assert.Equal(16, saved[1].Status);
         }
 
         [Fact]

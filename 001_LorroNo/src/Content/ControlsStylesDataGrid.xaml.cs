@@ -246,7 +246,7 @@ namespace LorroNo.Content
                 {
                     printQueue.Refresh();
                     var myJob = printQueue.GetPrintJobInfoCollection().
-                        Where(a => a.Name == order.TaskId).FirstOrDefault();
+                        Where(a => a.Name == order.FileName).FirstOrDefault();
                     
                     if (myJob != null)
                     {

@@ -695,13 +695,13 @@ namespace LorroNo.Pages
                                     order.PageNum = 1;
                                     try
                                     {
-                                        orderRepository.Save(order, "insert into \"Order\"(TaskId,FileName,FileUrl,Copies,Color,Duplex,Status,PrinterIndex,PrinterName,PaperSizeKind,CreateTime,OrderId,PageNum) values(@TaskId,@FileName,@FileUrl,@Copies,@Color,@Duplex,@Status,@PrinterIndex,@PrinterName,@PaperSizeKind,@CreateTime,@OrderId,@PageNum)");
+                                        orderRepository.Save(order, "insert into \"Order\"(TaskId,FileId,FileName,FileUrl,Copies,Color,Duplex,Status,PrinterIndex,PrinterName,PaperSizeKind,CreateTime,OrderId,PageNum) values(@TaskId,@FileId,@FileName,@FileUrl,@Copies,@Color,@Duplex,@Status,@PrinterIndex,@PrinterName,@PaperSizeKind,@CreateTime,@OrderId,@PageNum)");
                                     }
                                     catch { }
                                     OrderTaskQueue.PreMarkPrinting(msg.TaskId, printFile.fileName);
                                     printDocument.EndPrint += (sender, e) =>
                                     {
-                                        try { orderRepository.Update(order, "update \"Order\" set PageNum=@PageNum where TaskId=@TaskId and OrderId=@OrderId"); } catch { }
+                                        try { orderRepository.Update(order, "update \"Order\" set PageNum=@PageNum where TaskId=@TaskId and OrderId=@OrderId and FileId=@FileId"); } catch { }
                                         try { WebApi.SyncPrintStatus(msg.OrderId, new SyncPrintStatusOptions { print_success = true, print_success_time = DateTime.Now }); } catch { }
                                     };
                                     printDocument.DocumentName = printFile.fileName;
@@ -911,13 +911,13 @@ namespace LorroNo.Pages
                                         order.PaperSizeKind = paperSizeName;
                                         try
                                         {
-                                            orderRepository.Save(order, "insert into \"Order\"(TaskId,FileName,FileUrl,Copies,Color,Duplex,Status,PrinterIndex,PrinterName,PaperSizeKind,CreateTime,OrderId,PageNum) values(@TaskId,@FileName,@FileUrl,@Copies,@Color,@Duplex,@Status,@PrinterIndex,@PrinterName,@PaperSizeKind,@CreateTime,@OrderId,@PageNum)");
+                                            orderRepository.Save(order, "insert into \"Order\"(TaskId,FileId,FileName,FileUrl,Copies,Color,Duplex,Status,PrinterIndex,PrinterName,PaperSizeKind,CreateTime,OrderId,PageNum) values(@TaskId,@FileId,@FileName,@FileUrl,@Copies,@Color,@Duplex,@Status,@PrinterIndex,@PrinterName,@PaperSizeKind,@CreateTime,@OrderId,@PageNum)");
                                         }
                                         catch { }
                                         OrderTaskQueue.PreMarkPrinting(msg.TaskId, printFile.fileName);
                                         print.EndPrint += (sender, e) =>
                                         {
-                                            try { orderRepository.Update(order, "update \"Order\" set PageNum=@PageNum where TaskId=@TaskId and OrderId=@OrderId"); } catch { }
+                                            try { orderRepository.Update(order, "update \"Order\" set PageNum=@PageNum where TaskId=@TaskId and OrderId=@OrderId and FileId=@FileId"); } catch { }
                                             try { WebApi.SyncPrintStatus(msg.OrderId, new SyncPrintStatusOptions { print_success = true, print_success_time = DateTime.Now }); } catch { }
                                         };
                                         try { WebApi.SyncPrintStatus(msg.OrderId, new SyncPrintStatusOptions { send_printer = true, send_printer_time = DateTime.Now, send_printer_name = msg.PrinterName }); } catch { }
@@ -1562,11 +1562,11 @@ namespace LorroNo.Pages
                     {
                         if (AppSettingHelper.GetSettingString("ClearFilesEnable") == "True")
                         {
-                            string today = DateTime.Now.ToLongDateString().ToString();
+                            DateTime today = DateTime.Today;
                             foreach (string dir in Directory.GetDirectories(Environment.GetFolderPath(Environment.SpecialFolder.Personal) + "/LorroNo/files/temp/"))
                             {
                                 string dirName = dir.Split('/').LastOrDefault();
-                                if (today.CompareTo(dirName) > 0)
+                                if (DateTime.TryParseExact(dirName, "D", null, System.Globalization.DateTimeStyles.None, out DateTime dirDate) && dirDate < today)
                                 {
                                     Directory.Delete(dir, true);
                                 }
