@@ -50,11 +50,11 @@ namespace LorroNo
         {
             base.OnStartup(e);
 
-            // 1. 授权 SN：注册表中没有时请用户填写
+            // 1. 授权 SN：注册表中没有时请用户填写（取消或不填则退出）
             if (string.IsNullOrEmpty(ReadSN()))
             {
                 var regWindow = new RegWindow();
-                if (regWindow.ShowDialog() != true)
+                if (regWindow.ShowDialog() != true || string.IsNullOrWhiteSpace(regWindow.SN.Text))
                 {
                     Shutdown();
                     return;

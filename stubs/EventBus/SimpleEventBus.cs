@@ -2,7 +2,9 @@
 // 只含程序用到的成员：默认总线、注册/注销订阅者、把事件投递给参数类型能接收它的 [EventSubscriber] 方法。
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Reflection;
+using System.Threading.Tasks;
 
 namespace EventBus
 {
@@ -46,7 +48,7 @@ namespace EventBus
         }
 
         /// <summary>
-        /// 在调用线程上依次调用每个已注册订阅者中能接收该事件的 [EventSubscriber] 方法。
+        /// 每个已注册订阅者中能接收该事件的 [EventSubscriber] 方法各在一个任务上调用，Post 立即返回。
         /// </summary>
         public void Post(object eventObject)
         {
@@ -63,7 +65,17 @@ namespace EventBus
                     if (parameters.Length == 1 && parameters[0].ParameterType.IsInstanceOfType(eventObject)
                         && method.IsDefined(typeof(EventSubscriberAttribute), true))
                     {
-                        method.Invoke(subscriber, new[] { eventObject });
+                        Task.Run(() =>
+                        {
+                            try
+                            {
+                                method.Invoke(subscriber, new[] { eventObject });
+                            }
+                            catch (TargetInvocationException ex)
+                            {
+                                Trace.TraceError("处理事件失败: " + ex.InnerException);
+                            }
+                        });
                     }
                 }
             }

@@ -6,7 +6,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
-using System.Reflection;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -113,14 +112,7 @@ namespace NettyCSharp
 
         private static void Post(BizEvent bizEvent)
         {
-            try
-            {
-                SimpleEventBus.GetDefaultEventBus().Post(bizEvent);
-            }
-            catch (TargetInvocationException ex)
-            {
-                Trace.TraceError("处理事件失败: " + ex.InnerException);
-            }
+            SimpleEventBus.GetDefaultEventBus().Post(bizEvent);
         }
 
         /// <summary>一条 TCP 连接</summary>
