@@ -124,12 +124,13 @@ namespace LorroNo
         public static List<string> GetAllSectionNames()
         {
             List<string> list = new List<string>();
-            IntPtr pointer = Marshal.AllocCoTaskMem(0x7fff);
+            IntPtr pointer = Marshal.AllocCoTaskMem(0x7fff * sizeof(char));
             try
             {
-                if (GetPrivateProfileSectionNames(pointer, 0x7fff, filePath) > 0)
+                uint length = GetPrivateProfileSectionNames(pointer, 0x7fff, filePath);
+                if (length > 0)
                 {
-                    string str = Marshal.PtrToStringUni(pointer);
+                    string str = Marshal.PtrToStringUni(pointer, (int)length - 1);
                     string[] separator = { "\0", "\x0001" };
                     string[] collection = str.Split(separator, StringSplitOptions.None);
                     list.AddRange(collection);
@@ -148,7 +149,7 @@ namespace LorroNo
 
             // 使用动态缓冲区大小
             uint bufferSize = 32767;
-            IntPtr pointer = Marshal.AllocCoTaskMem((int)bufferSize);
+            IntPtr pointer = Marshal.AllocCoTaskMem((int)bufferSize * sizeof(char));
             try
             {
                 uint returnedSize;
@@ -157,7 +158,7 @@ namespace LorroNo
                     // 缓冲区不够大，增加缓冲区大小并重试
                     bufferSize *= 2;
                     Marshal.FreeCoTaskMem(pointer);
-                    pointer = Marshal.AllocCoTaskMem((int)bufferSize);
+                    pointer = Marshal.AllocCoTaskMem((int)bufferSize * sizeof(char));
                 }
 
                 if (returnedSize > 0)

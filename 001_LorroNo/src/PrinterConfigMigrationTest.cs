@@ -56,10 +56,11 @@ namespace LorroNo
             if (iniConfigCount > 0)
             {
                 System.Console.WriteLine("INI配置示例:");
+                int shown = 0;
                 foreach (var config in printerSettings)
                 {
                     System.Console.WriteLine($"  - {config.PrinterSettingName}: {config.PrinterName} ({config.PrinterSettingDisplayName})");
-                    if (printerSettings.Count > 3) break;
+                    if (++shown >= 3) break;
                 }
             }
         }

@@ -176,7 +176,10 @@ namespace LorroNo
             PrinterValues.pDevMode = IntPtr.Zero;
             PrinterValues.DesiredAccess = PRINTER_ALL_ACCESS;
             //1:打开打印机获取打印机句柄
-            OpenPrinter(i_printerName, out IntPrt, ref PrinterValues);//默认数据
+            if (!OpenPrinter(i_printerName, out IntPrt, ref PrinterValues))//默认数据
+            {
+                throw new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error());
+            }
             //2:获取打印机设置，需要close打印机
             ptrBuffer = Marshal.AllocHGlobal(DocumentProperties(IntPtr.Zero, IntPrt, i_printerName, ptrBuffer,
             ref DevModeInput, 0));
@@ -195,6 +198,8 @@ namespace LorroNo
             }
             //4.close
             ClosePrinter(IntPrt);
+            PrinterValues.pDevMode = IntPtr.Zero;
+            Marshal.FreeHGlobal(ptrBuffer);
         }
 
 

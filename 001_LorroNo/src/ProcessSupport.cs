@@ -42,7 +42,7 @@ namespace LorroNo
                 }
 
                 var startupInfo = new STARTUPINFO { cb = Marshal.SizeOf(typeof(STARTUPINFO)) };
-                var commandLine = new StringBuilder("\"" + exePath + "\" " + string.Join(" ", args));
+                var commandLine = new StringBuilder("\"" + exePath + "\" " + string.Join(" ", Array.ConvertAll(args, QuoteArgument)));
                 if (!CreateProcessWithTokenW(primaryToken, 0, exePath, commandLine, 0, IntPtr.Zero, Path.GetDirectoryName(exePath), ref startupInfo, out PROCESS_INFORMATION processInfo))
                 {
                     throw new Win32Exception();
@@ -56,6 +56,29 @@ namespace LorroNo
                 if (shellToken != IntPtr.Zero) CloseHandle(shellToken);
                 if (shellProcess != IntPtr.Zero) CloseHandle(shellProcess);
             }
+        }
+
+        /// <summary>按 Windows 命令行的解析规则给一个参数加引号（含空格、制表符、引号或为空时）</summary>
+        private static string QuoteArgument(string arg)
+        {
+            if (arg.Length > 0 && arg.IndexOfAny(new[] { ' ', '\t', '"' }) < 0)
+            {
+                return arg;
+            }
+            var quoted = new StringBuilder("\"");
+            int backslashes = 0;
+            foreach (char c in arg)
+            {
+                if (c == '\\')
+                {
+                    backslashes++;
+                    continue;
+                }
+                // 引号前的反斜杠加倍，引号本身转义；其它位置的反斜杠原样保留
+                quoted.Append('\\', c == '"' ? backslashes * 2 + 1 : backslashes).Append(c);
+                backslashes = 0;
+            }
+            return quoted.Append('\\', backslashes * 2).Append('"').ToString();
         }
 
         [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]

@@ -164,8 +164,8 @@ namespace LorroNo
                     SupportsColor = 2
                 };
 
-                await Task.Run(() => configService.SavePrinterSetting(testConfig));
-                Console.WriteLine($"✓ 创建测试配置: {testConfigName}");
+                bool saved = await Task.Run(() => configService.SavePrinterSetting(testConfig));
+                Console.WriteLine(saved ? $"✓ 创建测试配置: {testConfigName}" : $"✗ 创建测试配置失败: {testConfigName}");
 
                 // 读取单个配置
                 var retrievedConfig = configService.GetPrinterSetting(testConfigName);

@@ -92,6 +92,14 @@ namespace LorroNo.Tests
                 Assert.Equal(Path.Combine(dir, "报告.pdf"), path);
                 Assert.Equal("%PDF-1.4 test", File.ReadAllText(path));
                 await request;
+
+                // 存储键中编码了的 "/" 不是本地目录：文件仍直接放在目标目录下
+                request = Respond(200, "%PDF-1.4 keyed");
+                path = await Task.Run(() => HttpUtil.HttpDownloader(_baseUrl + "files/orders%2F2026%2F%E6%8A%A5%E5%91%8A.pdf", dir));
+
+                Assert.Equal(Path.Combine(dir, "报告.pdf"), path);
+                Assert.Equal("%PDF-1.4 keyed", File.ReadAllText(path));
+                await request;
             }
             finally
             {

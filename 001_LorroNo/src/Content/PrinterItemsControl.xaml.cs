@@ -132,9 +132,14 @@ namespace LorroNo.Content
             return true;
         }
 
-        /// <summary>放弃修改，重新读取已保存的配置</summary>
+        /// <summary>放弃修改，重新读取已保存的配置（尚未保存的新配置恢复默认值）</summary>
         public void CancelEdit()
         {
+            if (_configService.GetPrinterSetting(_setting.PrinterSettingName) == null)
+            {
+                CreateNewConfiguration();
+                return;
+            }
             LoadConfiguration(_setting.PrinterSettingName);
         }
 

@@ -100,6 +100,7 @@ namespace LorroNo.Content
                 string appPath = AppDomain.CurrentDomain.BaseDirectory + "LorroNo.exe";
                 if (!System.IO.File.Exists(appPath))
                 {
+                    AutoStartEnable.IsChecked = false;
                     return;
                 }
 
@@ -117,11 +118,13 @@ namespace LorroNo.Content
                 }
 
                 // 添加带-m参数的启动项
-                rKey.SetValue(exeName, appPath + "  -m");
+                rKey.SetValue(exeName, "\"" + appPath + "\" -m");
                 rKey.Close();
             }
             catch (Exception ex)
             {
+                logger.Error("设置开机自动启动失败", ex);
+                AutoStartEnable.IsChecked = false;
             }
         }
 
@@ -134,9 +137,9 @@ namespace LorroNo.Content
                     "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run", true);
                 if (rKey != null)
                 {
-                    rKey.DeleteValue("LorroNo.exe");
+                    rKey.DeleteValue("LorroNo.exe", false);
                 }
-                rKey.Close();
+                rKey?.Close();
             }
             catch (Exception f)
             {
@@ -215,13 +218,8 @@ namespace LorroNo.Content
                 string updateHandlerPath = GetUpdateHandlerPath();
                 AutoUpdaterDotNET.AutoUpdater.ExecutablePath = updateHandlerPath;
 
-                AutoUpdaterDotNET.AutoUpdater.ApplicationExitEvent += () =>
-                {
-                    logger.Info("应用程序因更新而退出");
-                    App.stopGuard();
-                    LorroNo.PrintQueueMonitor.PrintQueueService.StopQueueMonitor();
-                    System.Environment.Exit(0);
-                };
+                AutoUpdaterDotNET.AutoUpdater.ApplicationExitEvent -= AutoUpdater_ApplicationExitEvent;
+                AutoUpdaterDotNET.AutoUpdater.ApplicationExitEvent += AutoUpdater_ApplicationExitEvent;
 
                 AutoUpdaterDotNET.AutoUpdater.AppTitle = "云打印";
                 AutoUpdaterDotNET.AutoUpdater.CheckForUpdateEvent -= AutoUpdater_CheckForUpdateEvent;
@@ -233,6 +231,14 @@ namespace LorroNo.Content
             {
                 logger.Error("配置AutoUpdater时出错", ex);
             }
+        }
+
+        private static void AutoUpdater_ApplicationExitEvent()
+        {
+            logger.Info("应用程序因更新而退出");
+            App.stopGuard();
+            LorroNo.PrintQueueMonitor.PrintQueueService.StopQueueMonitor();
+            System.Environment.Exit(0);
         }
 
         /// <summary>
@@ -341,7 +347,7 @@ namespace LorroNo.Content
 
                 string batchContent =
                     "@echo off\r\n" +
-                    "chcp 65001 >nul\r\n" +
+                    "chcp 936 >nul\r\n" +
                     "cd /d \"" + appDir + "\"\r\n" +
                     "echo 更新完成，正在启动程序...\r\n" +
                     "timeout /t 2 /nobreak >nul\r\n" +
@@ -474,7 +480,7 @@ namespace LorroNo.Content
             }
             else
             {
-                string check = @"^\s*([A-Za-z0-9_-]+(\.\w+)*@(\w+\.)+\w{2,5})\s*$";
+                string check = @"^\s*([A-Za-z0-9_-]+(\.\w+)*@([\w-]+\.)+\w{2,})\s*$";
                 System.Text.RegularExpressions.Regex regex = new System.Text.RegularExpressions.Regex(check);
                 if (regex.IsMatch(email))
                 {

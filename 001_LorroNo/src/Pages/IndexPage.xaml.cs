@@ -673,6 +673,7 @@ namespace LorroNo.Pages
                                             e.Graphics.SetClip(clipRect);
                                         }
                                         e.Graphics.DrawImage(printBitmap, destRect);
+                                        printBitmap.Dispose();
                                         e.HasMorePages = false;
                                     };
 
@@ -707,6 +708,7 @@ namespace LorroNo.Pages
                                     printDocument.DocumentName = printFile.fileName;
                                     try { WebApi.SyncPrintStatus(msg.OrderId, new SyncPrintStatusOptions { send_printer = true, send_printer_time = DateTime.Now, send_printer_name = msg.PrinterName }); } catch { }
                                     printDocument.Print();
+                                    img.Dispose();
                                 }
                             }
                             else if (Path.GetExtension(file).ToLower().EndsWith(".docx") || Path.GetExtension(file).ToLower().EndsWith(".doc") ||
@@ -1773,7 +1775,7 @@ namespace LorroNo.Pages
             if (header.Length >= 4 && header[0] == 0x00 && header[1] == 0x00 && header[2] == 0x01)
                 return true;
 
-            return true;
+            return false;
         }
 
         /// <summary>

@@ -66,7 +66,7 @@ namespace LorroNo.Pages
         public string PaperSourceName
         {
             get {
-                if (this.PaperSize == null)
+                if (this.PaperSource == null)
                     return string.Empty;
                 return docToPrint.PrinterSettings.DefaultPageSettings.PaperSource.SourceName.ToString();
             }

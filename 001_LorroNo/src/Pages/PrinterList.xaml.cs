@@ -45,6 +45,10 @@ namespace LorroNo.Pages
             {
                 _statusUpdateTimer?.Stop();
             };
+            this.Loaded += (s, e) =>
+            {
+                _statusUpdateTimer?.Start();
+            };
         }
 
         private void InitializeStatusUpdateTimer()
@@ -59,17 +63,22 @@ namespace LorroNo.Pages
         private void StatusUpdateTimer_Tick(object sender, EventArgs e)
         {
             // 只更新当前选中打印机的状态
-            if (!string.IsNullOrEmpty(_viewModel.PrinterName))
+            string printerName = _viewModel.PrinterName;
+            if (!string.IsNullOrEmpty(printerName))
             {
                 Task.Run(() =>
                 {
                     try
                     {
-                        var newStatus = PrinterMonitor.GetPrinterStatus(_viewModel.PrinterName);
+                        var newStatus = PrinterMonitor.GetPrinterStatus(printerName);
                         if (newStatus != _viewModel.PrinterStatus)
                         {
                             this.Dispatcher.Invoke(() =>
                             {
+                                if (_viewModel.PrinterName != printerName)
+                                {
+                                    return; // 查询期间已切换到别的打印机
+                                }
                                 _viewModel.PrinterStatus = newStatus;
                                 _viewModel.NotifyChange();
                             });
@@ -314,6 +323,8 @@ namespace LorroNo.Pages
                                 UpdateButtonStates(enable);
                                 LoadPrinterConfigs(printerName);
                             }
+                            // 重新计算排序箭头（只有启用的打印机可以移动）
+                            LoadPrinters(_viewModel.PrinterName);
                         }));
 
                         return;
@@ -849,13 +860,14 @@ namespace LorroNo.Pages
                               MessageBoxButton.YesNo,
                               MessageBoxImage.Warning) == MessageBoxResult.Yes)
             {
-                // 执行清空操作
+                // 执行清空操作（确认的是当前这台打印机，之后切换选择不影响）
+                string printerName = _viewModel.PrinterName;
                 Task task = new Task(() =>
                 {
                     try
                     {
                         // 获取该打印机的所有配置
-                        var configsToDelete = _configService.GetPrinterSettingsByPrinterName(_viewModel.PrinterName);
+                        var configsToDelete = _configService.GetPrinterSettingsByPrinterName(printerName);
 
                         // 删除每个配置
                         foreach (var config in configsToDelete)
@@ -863,7 +875,7 @@ namespace LorroNo.Pages
                             _configService.DeletePrinterSetting(config.PrinterSettingName);
                         }
 
-                        App.Logger.Info($"已清空打印机 '{_viewModel.PrinterName}' 的所有配置，共删除 {configsToDelete.Count} 个配置");
+                        App.Logger.Info($"已清空打印机 '{printerName}' 的所有配置，共删除 {configsToDelete.Count} 个配置");
 
                         // 使用Dispatcher在UI线程中刷新
                         this.Dispatcher.Invoke(() =>
@@ -871,7 +883,7 @@ namespace LorroNo.Pages
                             //清空配置列表
                             LoadPrinterConfigs(_viewModel.PrinterName);
 
-                            MessageBox.Show($"已成功清空打印机 '{_viewModel.PrinterName}' 的所有配置！",
+                            MessageBox.Show($"已成功清空打印机 '{printerName}' 的所有配置！",
                                           "清空完成",
                                           MessageBoxButton.OK,
                                           MessageBoxImage.Information);

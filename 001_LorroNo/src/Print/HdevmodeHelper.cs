@@ -30,14 +30,16 @@ namespace LorroNo.Print
             }
 
             //建立文件流
-            System.IO.FileStream fs = new System.IO.FileStream(relativepath + filename, System.IO.FileMode.Create);
-            System.IO.BinaryWriter bw = new System.IO.BinaryWriter(fs, System.Text.Encoding.Unicode);
-            //将字节写入文件
-            bw.Write(DevMode);
-            //关闭文件流
-            bw.Close();
-            //释放文件流资源
-            fs.Close();
+            using (System.IO.FileStream fs = new System.IO.FileStream(relativepath + filename, System.IO.FileMode.Create))
+            using (System.IO.BinaryWriter bw = new System.IO.BinaryWriter(fs, System.Text.Encoding.Unicode))
+            {
+                //将字节写入文件
+                bw.Write(DevMode);
+                //关闭文件流
+                bw.Close();
+                //释放文件流资源
+                fs.Close();
+            }
             //返回文件名
             return filename;
         }

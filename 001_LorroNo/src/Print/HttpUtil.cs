@@ -40,7 +40,7 @@ namespace LorroNo.Print
         /// <returns>本地文件路径</returns>
         public static string HttpDownloader(string url, string dir)
         {
-            string fileName = Uri.UnescapeDataString(Path.GetFileName(new Uri(url).AbsolutePath));
+            string fileName = Path.GetFileName(Uri.UnescapeDataString(new Uri(url).AbsolutePath));
             string localPath = Path.Combine(dir, fileName);
             using (var client = new WebClient())
             {

@@ -83,7 +83,20 @@ namespace LorroNo.Print
             {
                 try { App.GetLogger(typeof(PlatformConfig)).Error("解析 Netty 服务端地址失败: " + host, ex); } catch { }
             }
-            return Dns.GetHostAddresses(DefaultNettyHost)[0];
+            try
+            {
+                var fallback = Dns.GetHostAddresses(DefaultNettyHost);
+                if (fallback.Length > 0)
+                {
+                    return fallback[0];
+                }
+            }
+            catch (Exception ex)
+            {
+                try { App.GetLogger(typeof(PlatformConfig)).Error("解析默认 Netty 服务端地址失败: " + DefaultNettyHost, ex); } catch { }
+            }
+            // 都解析不了（如本机离线）：返回无效地址，连接失败后按原有逻辑重连
+            return IPAddress.None;
         }
     }
 }

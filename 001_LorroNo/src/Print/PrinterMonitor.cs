@@ -225,6 +225,11 @@ namespace LorroNo.Print
 
                                     LogStateIfChanged(printerName, resolved);
                                 }
+
+                                foreach (PrintQueue queue in queueMap.Values)
+                                {
+                                    queue.Dispose();
+                                }
                             }
                         }
                         catch (Exception ex)
@@ -275,11 +280,11 @@ namespace LorroNo.Print
             }
             catch (Exception ex)
             {
-                Console.WriteLine("【邮件发送失败】" + ex.Message);
+                App.Logger.Error("【邮件发送失败】" + ex.Message, ex);
             }
             finally
             {
-                mailTimeCounter += 5000;
+                mailTimeCounter += 3000;
             }
         }
 
@@ -397,7 +402,7 @@ namespace LorroNo.Print
             string raw = BuildRawDescription(hasQueue, queueStatusRead, queueStatusRaw, jobCount, wmi);
 
             // ----------------------------------------------------------------
-            // ① 脱机（WorkOffline / DetectedErrorState=9 / Queue.Offline）
+            // ① 脱机（WorkOffline / DetectedErrorState=9 / PrinterStatus=7 / Queue.Offline）
             // ----------------------------------------------------------------
             if (hasQueue && Has(qs, PrintQueueStatus.Offline))
             {
@@ -410,6 +415,10 @@ namespace LorroNo.Print
             if (detected == 9)
             {
                 return new PrinterState(StatusOffline, "打印机脱机（驱动报告离线，请检查电源/连接）", raw);
+            }
+            if (wmiStatus == StatusOffline)
+            {
+                return new PrinterState(StatusOffline, "打印机脱机（系统报告脱机，请检查电源/网络/USB）", raw);
             }
 
             // ----------------------------------------------------------------

@@ -278,15 +278,17 @@ namespace LorroNo.Print
                 var arr = path.LastIndexOf("\\");
                 var filename = path.Substring(arr + 1);
 
-                var client = new WebClient();
-                client.Credentials = CredentialCache.DefaultCredentials;
-                client.Headers.Add("Content-Type", "application/form-data");
-                client.QueryString["file"] = filename;
-                string postUri = url + "/site/CloudPrint/UploadPdfFile";
-                byte[] bResult = client.UploadFile(new Uri(postUri), "POST", path);
+                using (var client = new WebClient())
+                {
+                    client.Credentials = CredentialCache.DefaultCredentials;
+                    client.Headers.Add("Content-Type", "application/form-data");
+                    client.QueryString["file"] = filename;
+                    string postUri = url + "/site/CloudPrint/UploadPdfFile";
+                    byte[] bResult = client.UploadFile(new Uri(postUri), "POST", path);
 
-                string result = Encoding.UTF8.GetString(bResult);
-                return result;
+                    string result = Encoding.UTF8.GetString(bResult);
+                    return result;
+                }
             }
             catch
             {

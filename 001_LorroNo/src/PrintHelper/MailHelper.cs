@@ -24,7 +24,7 @@ namespace LorroNo.PrintHelper
                     Text = content
                 };
                 client.Connect("smtp.qiye.aliyun.com", 465, MailKit.Security.SecureSocketOptions.SslOnConnect);
-                client.Authenticate("noreply@cloudprint.example", "YOUR_SMTP_PASSWORD");
+                client.Authenticate("noreply@cloudprint.example", AppSettingHelper.GetSettingString("SmtpPassword"));
                 client.Send(message);
                 client.Disconnect(true);
             }

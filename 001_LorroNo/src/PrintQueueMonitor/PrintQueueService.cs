@@ -244,7 +244,7 @@ namespace LorroNo.PrintQueueMonitor
         {
             while (PausedJobs.ContainsKey(key))
             {
-                JobInfo job = WithPrinter(paused.PrinterName, printer => EnumJobs(printer).FirstOrDefault(j => j.JobId == paused.JobId));
+                JobInfo job = WithPrinter(paused.PrinterName, printer => EnumJobs(printer)?.FirstOrDefault(j => j.JobId == paused.JobId));
                 if (job == null || (job.Status & WinSpool.JOB_STATUS_SPOOLING) == 0)
                 {
                     return job;
@@ -304,6 +304,7 @@ namespace LorroNo.PrintQueueMonitor
             }
         }
 
+        /// <summary>读取队列中的作业；读取失败时返回 null（不能当作队列已空）</summary>
         private static List<JobInfo> EnumJobs(IntPtr printer)
         {
             var jobs = new List<JobInfo>();
@@ -315,13 +316,20 @@ namespace LorroNo.PrintQueueMonitor
             IntPtr buffer = Marshal.AllocHGlobal(needed);
             try
             {
-                if (WinSpool.EnumJobs(printer, 0, int.MaxValue, 2, buffer, needed, out needed, out int returned))
+                int returned;
+                // 两次调用之间有新作业加入时缓冲区不够：按返回的新大小重新读取
+                while (!WinSpool.EnumJobs(printer, 0, int.MaxValue, 2, buffer, needed, out needed, out returned))
                 {
-                    int size = Marshal.SizeOf(typeof(JOB_INFO_2));
-                    for (int i = 0; i < returned; i++)
+                    if (Marshal.GetLastWin32Error() != WinSpool.ERROR_INSUFFICIENT_BUFFER)
                     {
-                        jobs.Add(new JobInfo((JOB_INFO_2)Marshal.PtrToStructure(buffer + i * size, typeof(JOB_INFO_2))));
+                        return null;
                     }
+                    buffer = Marshal.ReAllocHGlobal(buffer, new IntPtr(needed));
+                }
+                int size = Marshal.SizeOf(typeof(JOB_INFO_2));
+                for (int i = 0; i < returned; i++)
+                {
+                    jobs.Add(new JobInfo((JOB_INFO_2)Marshal.PtrToStructure(buffer + i * size, typeof(JOB_INFO_2))));
                 }
             }
             finally
@@ -346,7 +354,7 @@ namespace LorroNo.PrintQueueMonitor
                 _change = change;
                 Changed = new AutoResetEvent(false) { SafeWaitHandle = new SafeWaitHandle(change, false) };
                 // 开始监视之前已在队列中的作业不拦截
-                _jobStatus = EnumJobs(printer).ToDictionary(j => j.JobId, j => j.Status);
+                _jobStatus = (EnumJobs(printer) ?? new List<JobInfo>()).ToDictionary(j => j.JobId, j => j.Status);
             }
 
             /// <summary>队列中的作业有变化时触发</summary>
@@ -374,6 +382,10 @@ namespace LorroNo.PrintQueueMonitor
             {
                 WinSpool.FindNextPrinterChangeNotification(_change, out _, IntPtr.Zero, IntPtr.Zero);
                 List<JobInfo> jobs = EnumJobs(_printer);
+                if (jobs == null)
+                {
+                    return; // 读取失败：保留上次看到的作业，下次变化时再比较
+                }
                 foreach (JobInfo job in jobs)
                 {
                     bool isNew = !_jobStatus.TryGetValue(job.JobId, out int oldStatus);

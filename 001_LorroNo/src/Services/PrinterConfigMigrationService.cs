@@ -500,7 +500,7 @@ namespace LorroNo.Services
                 int validatedCount = 0;
                 foreach (var iniConfig in iniConfigs)
                 {
-                    var dbConfig = dbConfigs.FirstOrDefault(db => db.PrinterName == iniConfig.PrinterName);
+                    var dbConfig = dbConfigs.FirstOrDefault(db => db.PrinterSettingName == iniConfig.PrinterSettingName);
                     if (dbConfig != null && 
                         dbConfig.PaperSize == iniConfig.PaperSize &&
                         (dbConfig.Enable == 1) == iniConfig.Enable)

@@ -113,8 +113,12 @@ namespace LorroNo.Windows
                 
                 MessageBox.Show("该打印机已被禁用，无法新建配置！", 
                     "操作限制", MessageBoxButton.OK, MessageBoxImage.Warning);
-                this.DialogResult = false;
-                this.Close();
+                // 构造时窗口还未以对话框显示，不能设置 DialogResult：显示后再关闭
+                this.Loaded += (s, e) =>
+                {
+                    this.DialogResult = false;
+                    this.Close();
+                };
                 return;
             }
             
@@ -307,6 +311,7 @@ namespace LorroNo.Windows
                 {
                     return;
                 }
+                _isEditMode = false; // 已确认，OnClosing 不再重复询问
             }
 
             this.Close();

@@ -16,6 +16,7 @@ namespace LorroNo.PrintQueueMonitor.API.PrintSpool
         public const int DM_COPIES = 0x00000100;
         public const int DM_COLOR = 0x00000800;
         public const int DM_DUPLEX = 0x00001000;
+        public const int ERROR_INSUFFICIENT_BUFFER = 122;
 
         [DllImport("winspool.drv", EntryPoint = "OpenPrinterW", CharSet = CharSet.Unicode, SetLastError = true)]
         public static extern bool OpenPrinter(string printerName, out IntPtr printer, IntPtr defaults);
