@@ -99,7 +99,7 @@ namespace LorroNo
         long nRet;
         int intError;
         int nJunk;
-        IntPtr yDevModeData;
+        IntPtr devModeData;
 
         /// <summary>
         /// 释放打印机设置句柄
@@ -115,7 +115,7 @@ namespace LorroNo
         /// </summary>
         /// <param name="hwnd"></param>
         /// <param name="hPrinter"></param>
-        /// <param name="pDeviceNameg"></param>
+        /// <param name="pDeviceName"></param>
         /// <param name="pDevModeOutput"></param>
         /// <param name="pDevModeInput"></param>
         /// <param name="fMode"></param>
@@ -123,7 +123,7 @@ namespace LorroNo
         [DllImport("winspool.Drv", EntryPoint = "DocumentPropertiesA", SetLastError = true, ExactSpelling = true,
         CallingConvention = CallingConvention.StdCall)]
         private static extern int DocumentProperties(IntPtr hwnd, IntPtr
-        hPrinter, [MarshalAs(UnmanagedType.LPStr)] string pDeviceNameg, IntPtr
+        hPrinter, [MarshalAs(UnmanagedType.LPStr)] string pDeviceName, IntPtr
         pDevModeOutput, ref IntPtr pDevModeInput, int fMode);
 
         /// <summary>
@@ -168,7 +168,7 @@ namespace LorroNo
         public void ChangePrinterSetting(string i_printerName)
         {
             //设置外部只读指针为空
-            IntPtr IntPrt = IntPtr.Zero;//返回默认数据
+            IntPtr printerHandle = IntPtr.Zero;//返回默认数据
             IntPtr ptrBuffer = IntPtr.Zero;
             IntPtr DevModeInput = IntPtr.Zero;
 
@@ -176,28 +176,28 @@ namespace LorroNo
             PrinterValues.pDevMode = IntPtr.Zero;
             PrinterValues.DesiredAccess = PRINTER_ALL_ACCESS;
             //1:打开打印机获取打印机句柄
-            if (!OpenPrinter(i_printerName, out IntPrt, ref PrinterValues))//默认数据
+            if (!OpenPrinter(i_printerName, out printerHandle, ref PrinterValues))//默认数据
             {
                 throw new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error());
             }
             //2:获取打印机设置，需要close打印机
-            ptrBuffer = Marshal.AllocHGlobal(DocumentProperties(IntPtr.Zero, IntPrt, i_printerName, ptrBuffer,
+            ptrBuffer = Marshal.AllocHGlobal(DocumentProperties(IntPtr.Zero, printerHandle, i_printerName, ptrBuffer,
             ref DevModeInput, 0));
             //修改标示符
             int nNoBits = 6;
             //3:读取配置信息
-            if (DocumentProperties(IntPtr.Zero, IntPrt, i_printerName, ptrBuffer, ref DevModeInput, nNoBits) == 1)
+            if (DocumentProperties(IntPtr.Zero, printerHandle, i_printerName, ptrBuffer, ref DevModeInput, nNoBits) == 1)
             {
                 //配置默认参数
                 PrinterValues.pDevMode = ptrBuffer;
-                DEVMODE wnota_DEVMODE = (DEVMODE)Marshal.PtrToStructure(ptrBuffer, typeof(DEVMODE));
+                DEVMODE devMode = (DEVMODE)Marshal.PtrToStructure(ptrBuffer, typeof(DEVMODE));
 
                 //打印设置
-                ChangePrinterSetting(i_printerName, ref wnota_DEVMODE);
+                ChangePrinterSetting(i_printerName, ref devMode);
 
             }
             //4.close
-            ClosePrinter(IntPrt);
+            ClosePrinter(printerHandle);
             PrinterValues.pDevMode = IntPtr.Zero;
             Marshal.FreeHGlobal(ptrBuffer);
         }
@@ -212,9 +212,9 @@ namespace LorroNo
             dm = i_devMode;
 
             //将struct 转换成IntPtr for the SetPrinter as pPrinter parameter
-            Marshal.StructureToPtr(dm, yDevModeData, true);
+            Marshal.StructureToPtr(dm, devModeData, true);
             //将新的设置信息赋值给pDevMode（PRINTER_INFO_2结构体指针）
-            pinfo.pDevMode = yDevModeData;
+            pinfo.pDevMode = devModeData;
             //为PRINTER_INFO_2结构体指针指向的内存区域赋值
             pinfo.pSecurityDescriptor = IntPtr.Zero;
             //将结构体转换成指针
@@ -280,12 +280,12 @@ namespace LorroNo
 
             intError = DocumentProperties(IntPtr.Zero, hPrinter, i_printerName, IntPtr.Zero, ref pDummy, 0);
             //2.2 Allocate the length...
-            yDevModeData = Marshal.AllocHGlobal(intError);
+            devModeData = Marshal.AllocHGlobal(intError);
             //2.3 Get printer properties...
-            intError = DocumentProperties(IntPtr.Zero, hPrinter, i_printerName, yDevModeData, ref pDummy, DM_OUT_BUFFER);
+            intError = DocumentProperties(IntPtr.Zero, hPrinter, i_printerName, devModeData, ref pDummy, DM_OUT_BUFFER);
 
             //3
-            DEVMODE pDevMode_In_Use = (DEVMODE)Marshal.PtrToStructure(yDevModeData, typeof(DEVMODE));
+            DEVMODE pDevMode_In_Use = (DEVMODE)Marshal.PtrToStructure(devModeData, typeof(DEVMODE));
 
             if (nRet == 0 || (hPrinter == IntPtr.Zero))
             {
@@ -308,73 +308,73 @@ namespace LorroNo
                 case 0:
                     str = "准备就绪（Ready）";
                     break;
-                case 0x200:
+                case (int)PrinterStatus.PRINTER_STATUS_BUSY:
                     str = "忙(Busy）";
                     break;
-                case 0x400000:
+                case (int)PrinterStatus.PRINTER_STATUS_DOOR_OPEN:
                     str = "被打开（Printer Door Open）";
                     break;
-                case 2:
+                case (int)PrinterStatus.PRINTER_STATUS_ERROR:
                     str = "错误(Printer Error）";
                     break;
-                case 0x8000:
+                case (int)PrinterStatus.PRINTER_STATUS_INITIALIZING:
                     str = "初始化(Initializing）";
                     break;
-                case 0x100:
+                case (int)PrinterStatus.PRINTER_STATUS_IO_ACTIVE:
                     str = "正在输入,输出（I/O Active）";
                     break;
-                case 0x20:
+                case (int)PrinterStatus.PRINTER_STATUS_MANUAL_FEED:
                     str = "手工送纸（Manual Feed）";
                     break;
-                case 0x40000:
+                case (int)PrinterStatus.PRINTER_STATUS_NO_TONER:
                     str = "无墨粉（No Toner）";
                     break;
-                case 0x1000:
+                case (int)PrinterStatus.PRINTER_STATUS_NOT_AVAILABLE:
                     str = "不可用（Not Available）";
                     break;
-                case 0x80:
+                case (int)PrinterStatus.PRINTER_STATUS_OFFLINE:
                     str = "脱机（Off Line）";
                     break;
-                case 0x200000:
+                case (int)PrinterStatus.PRINTER_STATUS_OUT_OF_MEMORY:
                     str = "内存溢出（Out of Memory）";
                     break;
-                case 0x800:
+                case (int)PrinterStatus.PRINTER_STATUS_OUTPUT_BIN_FULL:
                     str = "输出口已满（Output Bin Full）";
                     break;
-                case 0x80000:
+                case (int)PrinterStatus.PRINTER_STATUS_PAGE_PUNT:
                     str = "当前页无法打印（Page Punt）";
                     break;
-                case 8:
+                case (int)PrinterStatus.PRINTER_STATUS_PAPER_JAM:
                     str = "塞纸（Paper Jam）";
                     break;
-                case 0x10:
+                case (int)PrinterStatus.PRINTER_STATUS_PAPER_OUT:
                     str = "打印纸用完（Paper Out）";
                     break;
-                case 0x40:
+                case (int)PrinterStatus.PRINTER_STATUS_PAPER_PROBLEM:
                     str = "纸张问题（Page Problem）";
                     break;
-                case 1:
+                case (int)PrinterStatus.PRINTER_STATUS_PAUSED:
                     str = "暂停（Paused）";
                     break;
-                case 4:
+                case (int)PrinterStatus.PRINTER_STATUS_PENDING_DELETION:
                     str = "正在删除（Pending Deletion）";
                     break;
-                case 0x400:
+                case (int)PrinterStatus.PRINTER_STATUS_PRINTING:
                     str = "正在打印（Printing）";
                     break;
-                case 0x4000:
+                case (int)PrinterStatus.PRINTER_STATUS_PROCESSING:
                     str = "正在处理（Processing）";
                     break;
-                case 0x20000:
+                case (int)PrinterStatus.PRINTER_STATUS_TONER_LOW:
                     str = "墨粉不足（Toner Low）";
                     break;
-                case 0x100000:
+                case (int)PrinterStatus.PRINTER_STATUS_USER_INTERVENTION:
                     str = "需要用户干预（User Intervention）";
                     break;
-                case 0x20000000:
+                case (int)PrinterStatus.PRINTER_STATUS_WAITING:
                     str = "等待（Waiting）";
                     break;
-                case 0x10000:
+                case (int)PrinterStatus.PRINTER_STATUS_WARMING_UP:
                     str = "热机中（Warming Up）";
                     break;
                 default:
