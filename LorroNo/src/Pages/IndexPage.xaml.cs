@@ -43,7 +43,7 @@ namespace LorroNo.Pages
         private NettyCSharp.NettyClient mClient;
 
         //自启动线程用于自动重新连接Netty服务器
-        private static readonly object obj = new object();
+        private static readonly object autoConnectLock = new object();
         private static Thread autoConnect;
         private enum ConnectionState
         {
@@ -308,11 +308,11 @@ namespace LorroNo.Pages
 
                 var color = (System.Windows.Media.Brush)new System.Windows.Media.BrushConverter()
                     .ConvertFromString(colorHex);
-                ConnnetStatusText.Text = text;
-                ConnnetStatusText.Foreground = color;
+                ConnectStatusText.Text = text;
+                ConnectStatusText.Foreground = color;
                 StatusLight.Fill = color;
-                ConnnetStatusButton.Content = buttonText;
-                ConnnetStatusButton.IsEnabled = actionEnabled;
+                ConnectStatusButton.Content = buttonText;
+                ConnectStatusButton.IsEnabled = actionEnabled;
                 RequestMobileReceiverButton.IsEnabled = state == ConnectionState.Connected;
                 RequestMobileReceiverButton.ToolTip = state == ConnectionState.Connected ? null : "连接成功后才能申请本机接单";
             });
@@ -332,7 +332,7 @@ namespace LorroNo.Pages
             autoConnect = AutoConnectTask();
 
             if (_loggedOut || !_autoReconnect || mClient.isActive()) return;
-            if (!Fun_InternetGetConnectedState())
+            if (!IsInternetConnected())
             {
                 SetConnectionState(ConnectionState.Offline);
                 return;
@@ -353,7 +353,7 @@ namespace LorroNo.Pages
                 if (!success || !client.isActive())
                 {
                     logger.Warn("连接服务器失败，将自动重试");
-                    SetConnectionState(Fun_InternetGetConnectedState() ? ConnectionState.Disconnected : ConnectionState.Offline);
+                    SetConnectionState(IsInternetConnected() ? ConnectionState.Disconnected : ConnectionState.Offline);
                     return;
                 }
                 _registrationStartedUtc = DateTime.UtcNow;
@@ -449,7 +449,7 @@ namespace LorroNo.Pages
                                 order.PaperSizeKind = printFile.PaperSizeKind;
                                 order.CreateTime = DateTime.Now.ToString("s");
                             }
-                            string file = dowmLoadFile(printFile.FileUrl);
+                            string file = downloadFile(printFile.FileUrl);
                             if (file == null)
                             {
                                 logger.Error("文件下载失败");
@@ -530,11 +530,11 @@ namespace LorroNo.Pages
                                     // 无 DevMode 时兜底：手动设置纸张大小
                                     if (!devModeApplied && paperSizeName != string.Empty)
                                     {
-                                        foreach (var paper in printDocument.PrinterSettings.PaperSizes)
+                                        foreach (PaperSize paper in printDocument.PrinterSettings.PaperSizes)
                                         {
-                                            if (((PaperSize)paper).PaperName.ToString() == paperSizeName)
+                                            if (paper.PaperName == paperSizeName)
                                             {
-                                                printDocument.DefaultPageSettings.PaperSize = (PaperSize)paper;
+                                                printDocument.DefaultPageSettings.PaperSize = paper;
                                                 break;
                                             }
                                         }
@@ -544,12 +544,12 @@ namespace LorroNo.Pages
                                     PaperSource settingPaperSource = null;
                                     if (!devModeApplied && paperSourceName != string.Empty)
                                     {
-                                        foreach (var item in printDocument.PrinterSettings.PaperSources)
+                                        foreach (PaperSource item in printDocument.PrinterSettings.PaperSources)
                                         {
-                                            if (((PaperSource)item).SourceName.ToString() == paperSourceName)
+                                            if (item.SourceName == paperSourceName)
                                             {
-                                                printDocument.DefaultPageSettings.PaperSource = (PaperSource)item;
-                                                settingPaperSource = (PaperSource)item;
+                                                printDocument.DefaultPageSettings.PaperSource = item;
+                                                settingPaperSource = item;
                                                 break;
                                             }
                                         }
@@ -661,7 +661,7 @@ namespace LorroNo.Pages
                                             e.PageSettings.PrinterResolution = settingPrinterResolution;
                                         }
                                         Rectangle destRect = GetRectangle(e.PageSettings, widthHundredthInch, heightHundredthInch, true);
-                                        Bitmap printBitmap = changeResulotion(img, e.Graphics.DpiX, e.Graphics.DpiY);
+                                        Bitmap printBitmap = changeResolution(img, e.Graphics.DpiX, e.Graphics.DpiY);
                                         e.Graphics.Clear(System.Drawing.Color.White);
                                         e.Graphics.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
                                         e.Graphics.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.HighQuality;
@@ -691,7 +691,7 @@ namespace LorroNo.Pages
                                     // 横版缩放比
                                     float landscapeRatio = Math.Min(orientH / imgW, orientW / imgH);
                                     printDocument.DefaultPageSettings.Landscape = landscapeRatio > portraitRatio;
-                                    order.Status = 16;
+                                    order.Status = (int)OrderTaskQueue.JobStatus.Printing;
                                     order.PaperSizeKind = paperSizeName;
                                     order.PageNum = 1;
                                     try
@@ -716,24 +716,24 @@ namespace LorroNo.Pages
                                 Path.GetExtension(file).ToLower().EndsWith(".pdf") || Path.GetExtension(file).ToLower().EndsWith(".xls") ||
                                 Path.GetExtension(file).ToLower().EndsWith(".xlsx") || Path.GetExtension(file).ToLower().EndsWith(".txt"))
                             {
-                                var TemURL = printFile.FileUrl;
+                                var previewUrl = printFile.FileUrl;
                                 if (file.ToLower().EndsWith(".docx") || file.ToLower().EndsWith(".doc") || file.ToLower().EndsWith(".txt"))
                                 {
                                     ToPdfHelper wordhelper = new ToPdfHelper(file, false);
                                     file = wordhelper.WordWpsToPdf("");
-                                    TemURL = WebApi.GetUrlPath(printFile.FileUrl) + "/" + Path.GetFileName(file);
+                                    previewUrl = WebApi.GetUrlPath(printFile.FileUrl) + "/" + Path.GetFileName(file);
                                 }
                                 else if (file.ToLower().EndsWith(".pptx") || file.ToLower().EndsWith(".ppt"))
                                 {
                                     ToPdfHelper pptHelper = new ToPdfHelper(file, false);
                                     file = pptHelper.PptWpsToPdf("");
-                                    TemURL = WebApi.GetUrlPath(printFile.FileUrl) + "/" + Path.GetFileName(file);
+                                    previewUrl = WebApi.GetUrlPath(printFile.FileUrl) + "/" + Path.GetFileName(file);
                                 }
                                 else if (file.ToLower().EndsWith(".xlsx") || file.ToLower().EndsWith(".xls"))
                                 {
                                     ToPdfHelper wordhelper = new ToPdfHelper(file, false);
                                     file = wordhelper.XlsWpsToPdf("");
-                                    TemURL = WebApi.GetUrlPath(printFile.FileUrl) + "/" + Path.GetFileName(file);
+                                    previewUrl = WebApi.GetUrlPath(printFile.FileUrl) + "/" + Path.GetFileName(file);
                                 }
                                 AddFileToCache(printFile.FileUrl, file);
                                 using (PdfDocument pdf = PdfDocument.Load(file))
@@ -748,7 +748,7 @@ namespace LorroNo.Pages
                                             }).Start();
                                         }
                                         filenum = pdf.PageCount;
-                                        prefilenum.Add(new PrintFileNum { FileId = printFile.FileId, num = filenum, PreViewUrl = TemURL });
+                                        prefilenum.Add(new PrintFileNum { FileId = printFile.FileId, num = filenum, PreViewUrl = previewUrl });
                                         continue;
                                     }
 
@@ -818,11 +818,11 @@ namespace LorroNo.Pages
                                         // 无 DevMode 时兜底：手动设置纸张大小
                                         if (!devModeApplied && paperSizeName != string.Empty)
                                         {
-                                            foreach (var paper in print.PrinterSettings.PaperSizes)
+                                            foreach (PaperSize paper in print.PrinterSettings.PaperSizes)
                                             {
-                                                if (((PaperSize)paper).PaperName.ToString() == paperSizeName)
+                                                if (paper.PaperName == paperSizeName)
                                                 {
-                                                    print.DefaultPageSettings.PaperSize = (PaperSize)paper;
+                                                    print.DefaultPageSettings.PaperSize = paper;
                                                     break;
                                                 }
                                             }
@@ -831,12 +831,12 @@ namespace LorroNo.Pages
                                         PaperSource settingPaperSource = null;
                                         if (!devModeApplied && paperSourceName != string.Empty)
                                         {
-                                            foreach (var item in print.PrinterSettings.PaperSources)
+                                            foreach (PaperSource item in print.PrinterSettings.PaperSources)
                                             {
-                                                if (((PaperSource)item).SourceName.ToString() == paperSourceName)
+                                                if (item.SourceName == paperSourceName)
                                                 {
-                                                    print.DefaultPageSettings.PaperSource = (PaperSource)item;
-                                                    settingPaperSource = (PaperSource)item;
+                                                    print.DefaultPageSettings.PaperSource = item;
+                                                    settingPaperSource = item;
                                                     break;
                                                 }
                                             }
@@ -909,7 +909,7 @@ namespace LorroNo.Pages
                                         {
                                             print.DefaultPageSettings.Landscape = ((heightHundredthInch > widthHundredthInch) && (heightHundredthInch / widthHundredthInch > print.DefaultPageSettings.PaperSize.Width / print.DefaultPageSettings.PaperSize.Height));
                                         }
-                                        order.Status = 16;
+                                        order.Status = (int)OrderTaskQueue.JobStatus.Printing;
                                         order.PaperSizeKind = paperSizeName;
                                         try
                                         {
@@ -961,7 +961,7 @@ namespace LorroNo.Pages
                         {
                             if (Interlocked.CompareExchange(ref _connecting, 0, 0) == 0 && _connectionState != ConnectionState.AuthenticationFailed && _connectionState != ConnectionState.KickedOff)
                             {
-                                SetConnectionState(!Fun_InternetGetConnectedState()
+                                SetConnectionState(!IsInternetConnected()
                                     ? ConnectionState.Offline
                                     : (_connectionState == ConnectionState.ServerError ? ConnectionState.ServerError : ConnectionState.Disconnected));
                             }
@@ -1048,24 +1048,24 @@ namespace LorroNo.Pages
                         }
                         else if (!TryHandleDeviceLimit(message))
                         {
-                            var shope = JsonConvert.DeserializeObject<ShopAccountInfo>(message);
-                            WebApi.SetPlatformInfo(AppSettingHelper.GetSettingString("APPID"), shope.clientID, shope.i, shope.apiURL);
+                            var shopAccount = JsonConvert.DeserializeObject<ShopAccountInfo>(message);
+                            WebApi.SetPlatformInfo(AppSettingHelper.GetSettingString("APPID"), shopAccount.clientID, shopAccount.i, shopAccount.apiURL);
                             SetConnectionState(ConnectionState.Connected);
                             this.Dispatcher.Invoke(() =>
                             {
                                 // 根据服务端通知决定本机是否接收扫码订单
                                 var mainWindow = App.GetMainWindow();
-                                mainWindow.MobileReceiverActive = shope.mobileReceiver != false;
+                                mainWindow.MobileReceiverActive = shopAccount.mobileReceiver != false;
                                 UpdatePrintModeUI();
                             });
                             logger.Info("客户端注册成功");
                             //获取店铺信息
                             var registerSuccessJob = new Task(() =>
                             {
-                                ShopInfo job = WebApi.GetShopInfo();
-                                App.GetMainWindow().ShopInfo = job;
+                                ShopInfo shopInfo = WebApi.GetShopInfo();
+                                App.GetMainWindow().ShopInfo = shopInfo;
                                 QrCodeImageLoader.ResetCache();
-                                if (job == null)
+                                if (shopInfo == null)
                                 {
                                     logger.Error(string.Format("客户端注册成功后获取店铺信息失败，clientID: {0}, apiURL: {1}", WebApi.ClientID, WebApi.url));
                                     this.Dispatcher.Invoke(new Action(() =>
@@ -1089,7 +1089,7 @@ namespace LorroNo.Pages
                                 }
 
                                 //纸张尺寸与后台对齐
-                                Helper.SyncPaperToServer(job.id);
+                                Helper.SyncPaperToServer(shopInfo.id);
                                 this.Dispatcher.Invoke(new Action(() =>
                                 {
                                     // 根据打印模式决定是否自动弹出
@@ -1202,7 +1202,7 @@ namespace LorroNo.Pages
         /// <returns></returns>
         private Thread AutoConnectTask()
         {
-            lock (obj)
+            lock (autoConnectLock)
             {
                 if (autoConnect == null)
                 {
@@ -1288,12 +1288,12 @@ namespace LorroNo.Pages
         /// <param name="dpix"></param>
         /// <param name="dpiy"></param>
         /// <returns></returns>
-        private Bitmap changeResulotion(System.Drawing.Image image, float dpix, float dpiy)
+        private Bitmap changeResolution(System.Drawing.Image image, float dpix, float dpiy)
         {
-            int widthx = image.Width;
-            int widthy = image.Height;
+            int width = image.Width;
+            int height = image.Height;
 
-            Bitmap bmps = new Bitmap(widthx, widthy);
+            Bitmap bmps = new Bitmap(width, height);
             bmps.SetResolution(dpix, dpiy);
             using (Graphics g = Graphics.FromImage(bmps))
             {
@@ -1302,7 +1302,7 @@ namespace LorroNo.Pages
                 g.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.Bilinear;
                 g.CompositingQuality = System.Drawing.Drawing2D.CompositingQuality.HighQuality;
                 g.PixelOffsetMode = System.Drawing.Drawing2D.PixelOffsetMode.HighQuality;
-                g.DrawImage(image, 0, 0, widthx, widthy);
+                g.DrawImage(image, 0, 0, width, height);
             }
             return bmps;
         }
@@ -1443,16 +1443,15 @@ namespace LorroNo.Pages
         /// <summary>
         /// 下载订单文件，已缓存的文件直接使用本地路径，失败时按指数退避重试。
         /// </summary>
-        /// <param name="imageFile">文件URL</param>
+        /// <param name="fileUrl">文件URL</param>
         /// <returns>本地文件路径；失败返回 null</returns>
-        private string dowmLoadFile(string imageFile)
+        private string downloadFile(string fileUrl)
         {
-            FileInfo cached = new FileInfo();
-            if (fileCache.TryGetValue(imageFile, out cached))
+            if (fileCache.TryGetValue(fileUrl, out FileInfo cached))
             {
                 return cached.localPath;
             }
-            string dir = "/LorroNo/files/temp/" + DateTime.Now.ToLongDateString().ToString() + "/";
+            string dir = "/LorroNo/files/temp/" + DateTime.Now.ToLongDateString() + "/";
             dir = Environment.GetFolderPath(Environment.SpecialFolder.Personal) + dir;
             if (!Directory.Exists(dir))
             {
@@ -1466,7 +1465,7 @@ namespace LorroNo.Pages
                 try
                 {
                     long startTicks = DateTime.Now.Ticks;
-                    localPath = HttpUtil.HttpDownloader(imageFile, dir);
+                    localPath = HttpUtil.HttpDownloader(fileUrl, dir);
                     double seconds = (DateTime.Now.Ticks - startTicks) / 1e7;
                     logger.Info(string.Format("下载耗时{0:F2}秒, 重试次数: {1}", seconds, attempt));
                     if (!string.IsNullOrEmpty(localPath))
@@ -1476,10 +1475,10 @@ namespace LorroNo.Pages
                 }
                 catch (Exception ex)
                 {
-                    logger.Error(string.Format("文件下载失败 (重试 {0}/{1}): {2}", attempt, maxRetries, RedactSignedUrls(imageFile)), ex);
+                    logger.Error(string.Format("文件下载失败 (重试 {0}/{1}): {2}", attempt, maxRetries, RedactSignedUrls(fileUrl)), ex);
                     if (attempt == maxRetries)
                     {
-                        logger.Error(string.Format("文件下载最终失败，已重试 {0} 次: {1}", maxRetries, RedactSignedUrls(imageFile)));
+                        logger.Error(string.Format("文件下载最终失败，已重试 {0} 次: {1}", maxRetries, RedactSignedUrls(fileUrl)));
                         return null;
                     }
                     Thread.Sleep(delayMs);
@@ -1489,7 +1488,7 @@ namespace LorroNo.Pages
             return localPath;
         }
 
-        private void ConnnetStatusButton_Click(object sender, RoutedEventArgs e)
+        private void ConnectStatusButton_Click(object sender, RoutedEventArgs e)
         {
             if (_connectionState == ConnectionState.AuthenticationFailed)
             {
@@ -1528,11 +1527,10 @@ namespace LorroNo.Pages
         }
 
 
-        private bool Fun_InternetGetConnectedState()
+        private bool IsInternetConnected()
         {
-            int lConnectionState = 0;
-            bool bChecked = InternetGetConnectedState(ref lConnectionState, 0);
-            return bChecked;
+            int connectionFlags = 0;
+            return InternetGetConnectedState(ref connectionFlags, 0);
         }
 
         /// <summary>
@@ -1555,7 +1553,7 @@ namespace LorroNo.Pages
         /// </summary>
         public void ClearFilesJob()
         {
-            var ClearJob = new Thread(() =>
+            var clearJob = new Thread(() =>
             {
                 while (true)
                 {
@@ -1581,14 +1579,14 @@ namespace LorroNo.Pages
                     }
                 }
             });
-            ClearJob.Start();
+            clearJob.Start();
             Application.Current.Exit += (a, b) =>
             {
-                if (ClearJob != null && ClearJob.IsAlive)
+                if (clearJob != null && clearJob.IsAlive)
                 {
                     try
                     {
-                        ClearJob.Abort();
+                        clearJob.Abort();
                     }
                     catch (ThreadAbortException ex)
                     {
@@ -1596,7 +1594,7 @@ namespace LorroNo.Pages
                     }
                     finally
                     {
-                        ClearJob.Abort();
+                        clearJob.Abort();
                     }
                 }
             };
@@ -1675,17 +1673,17 @@ namespace LorroNo.Pages
 
                     if (hasPrinterError)
                     {
-                        var printerStatus2 = PrinterMonitor.GetPrinterStatus(errorOrder.PrinterName);
+                        var errorPrinterStatus = PrinterMonitor.GetPrinterStatus(errorOrder.PrinterName);
                         var errRespJson = JsonConvert.SerializeObject(new RespMessage<string>()
                         {
                             TaskId = taskId,
                             Result = "fail",
-                            Data = "打印机状态：" + printerStatus2
+                            Data = "打印机状态：" + errorPrinterStatus
                         });
                         mClient.SendMessage(new BizEvent(EventType.PRINT_EVENT, key, to, errRespJson));
                         OrderTaskQueue.RemoveTask(taskId);
 
-                        WebApi.SendNotify(AppSettingHelper.GetSettingString("NotifyEmailAddress"), "打印机状态异常提醒", "有一笔已付款打印订单，订单号：" + errorOrder.OrderId + "，打印机当前状态异常：" + printerStatus2 + "，请及时检查打印机状态！");
+                        WebApi.SendNotify(AppSettingHelper.GetSettingString("NotifyEmailAddress"), "打印机状态异常提醒", "有一笔已付款打印订单，订单号：" + errorOrder.OrderId + "，打印机当前状态异常：" + errorPrinterStatus + "，请及时检查打印机状态！");
                     }
                 }
                 else if (jobStatus == OrderTaskQueue.JobStatus.Failed)
@@ -1991,7 +1989,7 @@ namespace LorroNo.Pages
                     info.SupportsImagePreDownload = true;
                     if (!PrinterMonitor.TryGetStatus(info.PrinterName, out int printerStatus))
                     {
-                        printerStatus = 2;
+                        printerStatus = PrinterMonitor.StatusUnknown;
                     }
                     info.PrinterStatus = printerStatus;
                     info.PrinterStatusStr = PrinterMonitor.GetPrinterStatus(info.PrinterName);
