@@ -48,15 +48,15 @@ namespace PrintKeepConsoleApp
                     {
                         if (Process.GetProcessesByName("LorroNo").Length == 0)
                         {
-                            IList<string> args2 = new List<string>();
-                            args2.Add("/restart");
+                            IList<string> restartArgs = new List<string>();
+                            restartArgs.Add("/restart");
                             if (UACHelper.IsProcessElevated)
                             {
-                                ProcessSupport.RunAsDesktopUser(Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName) + "\\LorroNo.exe", args2.ToArray());
+                                ProcessSupport.RunAsDesktopUser(Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName) + "\\LorroNo.exe", restartArgs.ToArray());
                             }
                             else
                             {
-                                ExcuteDosCommand("\"" + Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName) + "\\LorroNo.exe\"");
+                                ExecuteDosCommand("\"" + Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName) + "\\LorroNo.exe\"");
                             }
                         }
                     }
@@ -71,7 +71,7 @@ namespace PrintKeepConsoleApp
             }
         }
 
-        private static void ExcuteDosCommand(string cmd)
+        private static void ExecuteDosCommand(string cmd)
         {
             try
             {

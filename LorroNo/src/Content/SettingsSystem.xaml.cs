@@ -47,7 +47,7 @@ namespace LorroNo.Content
                 AutoStartEnable.IsChecked = rKey.GetValue("LorroNo.exe") != null;
                 rKey.Close();
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 AutoStartEnable.IsChecked = false;
             }
@@ -141,7 +141,7 @@ namespace LorroNo.Content
                 }
                 rKey?.Close();
             }
-            catch (Exception f)
+            catch (Exception)
             {
             }
         }
@@ -408,11 +408,11 @@ namespace LorroNo.Content
             {
                 if (popWindow.GetValue() == oldPassword)
                 {
-                    PopWindow popWindow2 = new PopWindow("请输入新操作密码", PopInputType.PasswordBox, "确认", "取消");
-                    popWindow2.ShowDialog();
-                    if (popWindow2.DialogResult == true)
+                    PopWindow newPasswordWindow = new PopWindow("请输入新操作密码", PopInputType.PasswordBox, "确认", "取消");
+                    newPasswordWindow.ShowDialog();
+                    if (newPasswordWindow.DialogResult == true)
                     {
-                        AppSettingHelper.UpdateSettingString("OperationPassword", popWindow2.GetValue());
+                        AppSettingHelper.UpdateSettingString("OperationPassword", newPasswordWindow.GetValue());
                     }
                 }
                 else

@@ -28,9 +28,9 @@ namespace LorroNo.Print
                         if (p != "导出为WPS PDF" && p != "OneNote" && p != "Microsoft XPS Document Writer"&& p != "Microsoft Print to PDF" && p!= "Fax")
                         {
                             i++;
-                            INIPrinterSetting printerSetting = new INIPrinterSetting("Printer_"+i);
-                            printerSetting.PrinterName = p;
-                            printerSetting.PrinterSettingDisplayName = "证件照冲印";
+                            INIPrinterSetting idPhotoSetting = new INIPrinterSetting("Printer_"+i);
+                            idPhotoSetting.PrinterName = p;
+                            idPhotoSetting.PrinterSettingDisplayName = "证件照冲印";
                             System.Drawing.Printing.PrinterSettings settings = new System.Drawing.Printing.PrinterSettings();
                             settings.PrinterName = p;
                             foreach (var paper in settings.PaperSizes)
@@ -40,56 +40,56 @@ namespace LorroNo.Print
                                     PaperSize ps = (PaperSize)paper;
                                     if (ps.Width == 400 && ps.Height == 600)
                                     {
-                                        printerSetting.PaperSize = ps.PaperName;
+                                        idPhotoSetting.PaperSize = ps.PaperName;
                                         break;
                                     }
                                 }
                             }
-                            printerSetting.Enable = true;
-                            printerSetting.CanDuplex = true;
-                            printerSetting.PrintType = 2;
-                            printerSetting.SupportsColor = 1;
-                            printerSetting.ResolutionKind = 0;
+                            idPhotoSetting.Enable = true;
+                            idPhotoSetting.CanDuplex = true;
+                            idPhotoSetting.PrintType = 2;
+                            idPhotoSetting.SupportsColor = 1;
+                            idPhotoSetting.ResolutionKind = 0;
 
                             //扫描照片打印
                             i++;
-                            INIPrinterSetting printerSetting2 = new INIPrinterSetting("Printer_" + i);
-                            printerSetting2.PrinterName = p;
-                            printerSetting2.PrinterSettingDisplayName = "扫描打印";
-                            printerSetting2.PaperSize = "A4";
-                            printerSetting2.Enable = true;
-                            printerSetting2.CanDuplex = true;
-                            printerSetting2.PrintType = 3;
-                            printerSetting2.SupportsColor = 2;
-                            printerSetting2.ResolutionKind = 0;
+                            INIPrinterSetting scanSetting = new INIPrinterSetting("Printer_" + i);
+                            scanSetting.PrinterName = p;
+                            scanSetting.PrinterSettingDisplayName = "扫描打印";
+                            scanSetting.PaperSize = "A4";
+                            scanSetting.Enable = true;
+                            scanSetting.CanDuplex = true;
+                            scanSetting.PrintType = 3;
+                            scanSetting.SupportsColor = 2;
+                            scanSetting.ResolutionKind = 0;
 
                             //文档打印
                             i++;
-                            INIPrinterSetting printerSetting5 = new INIPrinterSetting("Printer_" + i);
-                            printerSetting5.PrinterName = p;
-                            printerSetting5.PrinterSettingDisplayName = "文档打印";
-                            printerSetting5.PaperSize = "A4";
-                            printerSetting5.Enable = true;
-                            printerSetting5.CanDuplex = true;
-                            printerSetting5.PrintType = 0;
-                            printerSetting5.SupportsColor = 2;
-                            printerSetting5.ResolutionKind = 0;
+                            INIPrinterSetting documentSetting = new INIPrinterSetting("Printer_" + i);
+                            documentSetting.PrinterName = p;
+                            documentSetting.PrinterSettingDisplayName = "文档打印";
+                            documentSetting.PaperSize = "A4";
+                            documentSetting.Enable = true;
+                            documentSetting.CanDuplex = true;
+                            documentSetting.PrintType = 0;
+                            documentSetting.SupportsColor = 2;
+                            documentSetting.ResolutionKind = 0;
                             //图片打印
                             i++;
-                            INIPrinterSetting printerSetting4 = new INIPrinterSetting("Printer_" + i);
-                            printerSetting4.PrinterName = p;
-                            printerSetting4.PrinterSettingDisplayName = "图片打印";
-                            printerSetting4.PaperSize = "A4";
-                            printerSetting4.Enable = true;
-                            printerSetting4.CanDuplex = true;
-                            printerSetting4.PrintType = 1;
-                            printerSetting4.SupportsColor = 2;
-                            printerSetting4.ResolutionKind = 0;
+                            INIPrinterSetting imageSetting = new INIPrinterSetting("Printer_" + i);
+                            imageSetting.PrinterName = p;
+                            imageSetting.PrinterSettingDisplayName = "图片打印";
+                            imageSetting.PaperSize = "A4";
+                            imageSetting.Enable = true;
+                            imageSetting.CanDuplex = true;
+                            imageSetting.PrintType = 1;
+                            imageSetting.SupportsColor = 2;
+                            imageSetting.ResolutionKind = 0;
 
-                            PrinterSettings.Add(printerSetting);
-                            PrinterSettings.Add(printerSetting2);
-                            PrinterSettings.Add(printerSetting5);
-                            PrinterSettings.Add(printerSetting4);
+                            PrinterSettings.Add(idPhotoSetting);
+                            PrinterSettings.Add(scanSetting);
+                            PrinterSettings.Add(documentSetting);
+                            PrinterSettings.Add(imageSetting);
                         }
                     }
                 }

@@ -115,7 +115,7 @@ namespace LorroNo.Print
         /// <returns></returns>
         public static Thread RunOrderTaskCheck()
         {
-            Thread PrinterMonitorThread = new Thread(delegate ()
+            Thread orderTaskCheckThread = new Thread(delegate ()
             {
                 while (true)
                 {
@@ -256,8 +256,8 @@ namespace LorroNo.Print
                     }
                 }
             });
-            PrinterMonitorThread.Start();
-            return PrinterMonitorThread;
+            orderTaskCheckThread.Start();
+            return orderTaskCheckThread;
         }
 
         /// <summary>
