@@ -19,7 +19,7 @@ namespace LorroNo.Content
     public partial class ControlsStylesDataGrid : UserControl
     {
         private static readonly ILog logger = App.GetLogger(typeof(ControlsStylesDataGrid));
-        private PrintQueueCollection myPrintQueues;
+        private PrintQueueCollection printQueues;
         private ObservableCollection<OrderModel> orders;
         private DispatcherTimer refreshTimer;
         private bool isLoading = false;
@@ -32,10 +32,10 @@ namespace LorroNo.Content
                 logger.Info("初始化订单列表组件");
                 using (PrintServer printServer = new LocalPrintServer())
                 {
-                    myPrintQueues = printServer.GetPrintQueues();
+                    printQueues = printServer.GetPrintQueues();
                 }
                 orders = new ObservableCollection<OrderModel>();
-                DG1.ItemsSource = orders;
+                OrderDataGrid.ItemsSource = orders;
                 datePicker.SelectedDate = DateTime.Today;  // 默认选择当天日期
                 InitializeRefreshTimer();
                 LoadDataAsync();
@@ -187,7 +187,7 @@ namespace LorroNo.Content
         }
 
         // 手动刷新
-        private void OrderLoop(object sender, RoutedEventArgs e)
+        private void Refresh_Click(object sender, RoutedEventArgs e)
         {
             try
             {
@@ -232,8 +232,8 @@ namespace LorroNo.Content
                     return;
                 }
 
-                var orderDB = new OrderRepository();
-                var order = orderDB.Get<OrderModel>("select * from \"Order\" where TaskId=@TaskId", new { TaskId = taskId }).FirstOrDefault();
+                var orderRepository = new OrderRepository();
+                var order = orderRepository.Get<OrderModel>("select * from \"Order\" where TaskId=@TaskId", new { TaskId = taskId }).FirstOrDefault();
 
                 if (order == null)
                 {
@@ -241,16 +241,16 @@ namespace LorroNo.Content
                     return;
                 }
 
-                var printQueue = myPrintQueues.Where(a => a.Name == order.PrinterName).FirstOrDefault();
+                var printQueue = printQueues.Where(a => a.Name == order.PrinterName).FirstOrDefault();
                 if (printQueue != null)
                 {
                     printQueue.Refresh();
-                    var myJob = printQueue.GetPrintJobInfoCollection().
+                    var job = printQueue.GetPrintJobInfoCollection().
                         Where(a => a.Name == order.FileName).FirstOrDefault();
                     
-                    if (myJob != null)
+                    if (job != null)
                     {
-                        myJob.Resume();
+                        job.Resume();
                         logger.Info($"已恢复打印任务: {taskId}");
                         MessageBox.Show("打印任务已恢复", "成功", MessageBoxButton.OK, MessageBoxImage.Information);
                     }

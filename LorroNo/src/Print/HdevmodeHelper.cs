@@ -73,8 +73,7 @@ namespace LorroNo.Print
         /// <returns>Devmode字节数组</returns>
         public static Byte[] LoadDevmodeFromFile(string filename)
         {
-            Byte[] DevMode = HdevmodeHelper.GetDevmodeFromFile(filename);
-            return DevMode;
+            return HdevmodeHelper.GetDevmodeFromFile(filename);
         }
     }
 }

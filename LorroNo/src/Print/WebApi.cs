@@ -51,8 +51,7 @@ namespace LorroNo.Print
 
                 if (response.code == 0)
                 {
-                    var qrCode = WebApi.ConvertObjectByJson<PrintPayQrCodeResult>(response.data);
-                    return qrCode;
+                    return WebApi.ConvertObjectByJson<PrintPayQrCodeResult>(response.data);
                 }
                 else
                 {
@@ -145,9 +144,9 @@ namespace LorroNo.Print
                 IDictionary<string, string> parameters = new Dictionary<string, string>();
                 parameters.Add("i", i.ToString());
                 parameters.Add("clientID", ClientID.ToString());
-                parameters.Add("subject", title.ToString());
-                parameters.Add("text", body.ToString());
-                parameters.Add("to", to.ToString());
+                parameters.Add("subject", title);
+                parameters.Add("text", body);
+                parameters.Add("to", to);
 
 
                 var response = HttpUtil.HttpPost<ApiResponse<ApiResponse<bool>>>(
@@ -300,9 +299,9 @@ namespace LorroNo.Print
         {
             try
             {
-                var parma = "?m=GetCloudPrintAppInfo&appid=" + appid;
+                var paramStr = "?m=GetCloudPrintAppInfo&appid=" + appid;
                 var response = HttpUtil.HttpGet<ApiResponse<AppInfo>>(
-                    PlatformConfig.UserApiUrl + parma
+                    PlatformConfig.UserApiUrl + paramStr
                 );
                 if (response == null)
                 {
@@ -310,8 +309,7 @@ namespace LorroNo.Print
                 }
                 if (response.code == 0)
                 {
-                    var r = WebApi.ConvertObjectByJson<AppInfo>(response.data);
-                    return r;
+                    return WebApi.ConvertObjectByJson<AppInfo>(response.data);
                 }
                 else
                 {
@@ -336,14 +334,14 @@ namespace LorroNo.Print
         {
             try
             {
-                var parma = "?m=UpdatePCPrintNum&i=" + i.ToString();
-                parma += "&appid=" + APPID.ToString();
-                parma += "&clientID=" + ClientID.ToString();
-                parma += "&fileCount=" + fileCount.ToString();
-                parma += "&copies=" + copies.ToString();
-                parma += "&price=" + price.ToString();
-                var response = HttpUtil.HttpGet<ApiResponse<object>>(
-                    PlatformConfig.UserApiUrl + parma
+                var paramStr = "?m=UpdatePCPrintNum&i=" + i.ToString();
+                paramStr += "&appid=" + APPID;
+                paramStr += "&clientID=" + ClientID.ToString();
+                paramStr += "&fileCount=" + fileCount.ToString();
+                paramStr += "&copies=" + copies.ToString();
+                paramStr += "&price=" + price.ToString();
+                HttpUtil.HttpGet<ApiResponse<object>>(
+                    PlatformConfig.UserApiUrl + paramStr
                 );
 
             }
@@ -366,8 +364,7 @@ namespace LorroNo.Print
                     PlatformConfig.UserApiUrl + "?m=login", parameters);
                 if (response.code == 0)
                 {
-                    var r = WebApi.ConvertObjectByJson<YunPrintAccountInfo>(response.data);
-                    return r;
+                    return WebApi.ConvertObjectByJson<YunPrintAccountInfo>(response.data);
                 }
                 else
                 {
