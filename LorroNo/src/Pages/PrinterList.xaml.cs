@@ -285,6 +285,19 @@ namespace LorroNo.Pages
             }
         }
 
+        // 只响应用户点击：绑定设置 IsChecked 时也会触发 Checked/Unchecked
+        private void PrinterEnable_Click(object sender, RoutedEventArgs e)
+        {
+            if (((ToggleButton)sender).IsChecked == true)
+            {
+                PrinterEnable_Checked(sender, e);
+            }
+            else
+            {
+                PrinterEnable_Unchecked(sender, e);
+            }
+        }
+
         private void PrinterEnable_Checked(object sender, RoutedEventArgs e)
         {
             if (sender is ToggleButton toggle && toggle.Tag is string printerName)
