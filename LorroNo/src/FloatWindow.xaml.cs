@@ -1,9 +1,4 @@
-using System;
-using System.Collections.Concurrent;
-using System.Linq;
-using System.Threading.Tasks;
 using System.Windows;
-using System.Windows.Media.Effects;
 using FirstFloor.ModernUI.Presentation;
 
 namespace LorroNo
